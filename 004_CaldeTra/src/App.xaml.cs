@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace CaldeTra;
+
+public partial class App : Application
+{
+}
