@@ -14,7 +14,7 @@ using Microsoft.Win32;
 using System.Windows.Controls;
 using System.IO.Pipes;
 using System.ServiceProcess;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using System.Windows.Shell;
 using System.Windows.Threading;
 using System.ComponentModel;
@@ -24,6 +24,7 @@ using Application = System.Windows.Application;
 using Window = System.Windows.Window;
 using MessageBox = System.Windows.MessageBox;
 using System.Threading.Tasks;
+using RowData = MelmeDex.CustomRowData;
 
 namespace VALVIVO2._0
 {
@@ -714,7 +715,7 @@ namespace VALVIVO2._0
                 {
                     if (tb != null && !networkMessage)
                     {
-                        tb.ShowBalloonTip("Connection Error", @"Connection with Server cannot be established", Hardcodet.Wpf.TaskbarNotification.BalloonIcon.Error);
+                        tb.ShowNotification("Connection Error", @"Connection with Server cannot be established", H.NotifyIcon.Core.NotificationIcon.Error);
                         networkMessage = true;
                     }
                     Thread.Sleep(3000);

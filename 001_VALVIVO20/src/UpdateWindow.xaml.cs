@@ -25,5 +25,13 @@ namespace VALVIVO2._0
             this.DialogResult = true;
             this.Close();
         }
+
+        private void PostponeButton_Click(object sender, RoutedEventArgs e)
+        {
+            Result = "Postpone";
+            PostponeHours = (int)PostponeComboBox.SelectedItem;
+            this.DialogResult = true;
+            this.Close();
+        }
     }
 }

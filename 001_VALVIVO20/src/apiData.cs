@@ -16,3 +16,18 @@ public class apiLogin
     public apiLoginData data { get; set; }
     public apiLogin() { }
 }
+
+/// <summary>
+/// One application of the dealer group's software list; sort_order arrives as a string.
+/// </summary>
+public class appByGroupApiResponse
+{
+    public string name { get; set; }
+    public string version { get; set; }
+    public string version_command { get; set; }
+    public string url { get; set; }
+    public string install_sequence { get; set; }
+    public string md5Conversion { get; set; }
+    public string sort_order { get; set; }
+    public appByGroupApiResponse() { }
+}

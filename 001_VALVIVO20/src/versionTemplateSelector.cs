@@ -1,6 +1,7 @@
 using System.Windows.Controls;
 using System.Windows;
 using static System.Net.WebRequestMethods;
+using RowData = MelmeDex.CustomRowData;
 
 namespace VALVIVO2._0;
 

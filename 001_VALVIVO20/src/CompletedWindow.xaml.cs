@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace VALVIVO2._0
+{
+    public partial class CompletedWindow : Window
+    {
+        public CompletedWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}
