@@ -866,7 +866,9 @@ namespace VALVIVO2._0
             ac = new auxCommands(this);
 
             tb = (TaskbarIcon)this.FindResource("MyNotifyIcon");
+            tb.ContextMenu = (System.Windows.Controls.ContextMenu)ac["TrayMenu"];
             tb.Icon = new System.Drawing.Icon(@"C:\Program Files\PelmeTor\Lorneren Download Manager\Resources\icon.ico");
+            tb.ForceCreate(false);
         }
         private async void checkServiceStatus()
         {

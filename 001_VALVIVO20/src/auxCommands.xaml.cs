@@ -17,6 +17,7 @@ public partial class auxCommands : ResourceDictionary
     public auxCommands(MainWindow w)
     {
         auxCommands.window = w;
+        InitializeComponent();
     }
 
     public void closeAll(object sender, RoutedEventArgs e){
