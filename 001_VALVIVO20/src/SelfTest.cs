@@ -28,6 +28,12 @@ namespace VALVIVO2._0
             var cpuInfo = GetCpuInfo();
             var totalMemory = GetTotalMemory();
             var preferredMacInfo = GetPreferredMacAddress();
+
+            System.Windows.MessageBox.Show(
+                $"Machine name: {machineName}\nOS: {fullOsName}\nBuild: {buildNumber}\nService pack: {servicePack}\n" +
+                $"CPU: {cpuInfo}\nMemory: {totalMemory}\n" +
+                $"Network adapter: {preferredMacInfo?.name ?? "none"}\nMAC address: {preferredMacInfo?.macAddress ?? "none"}",
+                "Self Test");
         }
 
         private static string GetCpuInfo()
