@@ -830,6 +830,8 @@ namespace VALVIVO2._0
             });
             t5.SetApartmentState(ApartmentState.STA);
             t5.Start();
+            Thread t4 = new Thread(checkServiceStatus);
+            t4.Start();
             string v = "1.3.0";
             WriteLogFile.WriteLog("VALVIVOLog.log", "Starting VALVIVO version: " + v);
             Rows = new ObservableCollection<RowData>();
