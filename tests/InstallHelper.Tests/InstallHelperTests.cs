@@ -10,11 +10,7 @@ public class InstallHelperTests
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!Directory.Exists(Path.Combine(dir.FullName, "003_part"))) dir = dir.Parent!;
         var exe = Path.Combine(dir.FullName, "003_part", "bin", "Debug", "net48", "InstallHelper.exe");
-        var info = new ProcessStartInfo("mono", $"\"{exe}\"") { RedirectStandardOutput = true, UseShellExecute = false };
-        var helper = Process.Start(info)!;
-        helper.OutputDataReceived += (_, _) => { };
-        helper.BeginOutputReadLine();
-        return helper;
+        return Process.Start("mono", $"\"{exe}\"");
     }
 
     // Sends one request the way the service does: installer path, then its arguments, one line each.
