@@ -53,7 +53,7 @@ class InstallHelper
     {
         try
         {
-            Process process = new Process();
+            using Process process = new Process();
             process.StartInfo.Verb = "runas";
             process.StartInfo.FileName = installerPath;
             process.StartInfo.Arguments = arguments;
