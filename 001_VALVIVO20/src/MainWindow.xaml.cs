@@ -860,7 +860,7 @@ namespace VALVIVO2._0
                     pr.StartInfo.FileName = @"CaldeTra.exe";
                     pr.StartInfo.RedirectStandardOutput = false;
                     pr.StartInfo.RedirectStandardError = false;
-                    pr.StartInfo.UseShellExecute = false;
+                    pr.StartInfo.UseShellExecute = true;
                     pr.Start();
                     pr.WaitForExit();
                 }
