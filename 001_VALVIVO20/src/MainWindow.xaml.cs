@@ -49,7 +49,7 @@ namespace VALVIVO2._0
         public void realClose(object sender, CancelEventArgs e)
         {
             ((MainWindow)Application.Current.MainWindow).tb.Visibility = Visibility.Collapsed;
-            this.Close();
+            Environment.Exit(0);
         }
         public string checkMD5(string filePath)
         {
@@ -423,7 +423,7 @@ namespace VALVIVO2._0
                         }
                         else
                         {
-                            this.Close(); //close app so VALVIVO Installer can process
+                            Application.Current.Dispatcher.Invoke(() => realClose(this, null)); //close app so VALVIVO Installer can process
                         }
 
 
