@@ -359,6 +359,8 @@ namespace VALVIVO2._0
                         {
                             // mostly probalby it is a 404 error, we need to try again
                             totalBytesRead = 0;
+                            File.Delete(destinationPath + "\\" + fileName);
+                            System.Threading.Thread.Sleep(2000);
                         }
 
 
