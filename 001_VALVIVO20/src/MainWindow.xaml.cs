@@ -395,8 +395,8 @@ namespace VALVIVO2._0
                             string fileToUnzip = destinationPath + "\\" + fileName;
                             try
                             {
-                                System.IO.Compression.ZipFile.ExtractToDirectory(fileToUnzip, destinationPath);
                                 pr.StartInfo.WorkingDirectory = fileToUnzip.Substring(0, fileToUnzip.Length - 4);
+                                System.IO.Compression.ZipFile.ExtractToDirectory(fileToUnzip, destinationPath);
                             }
                             catch (Exception)
                             {
