@@ -666,7 +666,7 @@ namespace VALVIVO2._0
                     var response = await client.SendAsync(request);
                     response.EnsureSuccessStatusCode();
                     List<dealerInfo> apiResponse = JsonConvert.DeserializeObject<List<dealerInfo>>(await response.Content.ReadAsStringAsync());
-                    if (apiResponse != null && apiResponse[0].dealerGroup_id != 0)
+                    if (apiResponse != null && apiResponse.Count > 0 && apiResponse[0].dealerGroup_id != 0)
                     {
                         WriteLogFile.WriteLog("VALVIVOLog.log", $"Dealer found");
                         WriteLogFile.WriteLog("VALVIVOLog.log", $"Get software list");
