@@ -251,11 +251,11 @@ namespace VALVIVO2._0
         private void downloadAndInstall(string link, string fileName, string installCmd, RowData rd, string version_command, string md5Conversion)
         {
             string destinationPath = "c:\\temp";
-            while (currentDownloads >= maxConcurrentDownloads)
+            while (Interlocked.Increment(ref currentDownloads) > maxConcurrentDownloads)
             {
+                Interlocked.Decrement(ref currentDownloads);
                 System.Threading.Thread.Sleep(2000);
             }
-            currentDownloads++;
 
 
             bool valid = false;
@@ -382,7 +382,7 @@ namespace VALVIVO2._0
                     else
                     {
                         valid = true;
-                        currentDownloads--;
+                        Interlocked.Decrement(ref currentDownloads);
                         Process pr = new Process();
                         pr.StartInfo.FileName = "cmd.exe";
                         pr.StartInfo.RedirectStandardOutput = false;
@@ -508,7 +508,7 @@ namespace VALVIVO2._0
             }
             if (!valid)
             {
-                currentDownloads--;
+                Interlocked.Decrement(ref currentDownloads);
             }
 
         }
