@@ -814,8 +814,7 @@ namespace VALVIVO2._0
                 }
                 if (messageToPipe != string.Empty)
                 {
-                    streamWriter.WriteLine(messageToPipe);
-                    messageToPipe = string.Empty;
+                    streamWriter.WriteLine(Interlocked.Exchange(ref messageToPipe, string.Empty));
                 }
             }
         }
