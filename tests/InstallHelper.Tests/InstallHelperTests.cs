@@ -61,6 +61,7 @@ public class InstallHelperTests
         // An empty path that reaches the pipe closed after the answer is lost unread, so it is sent again.
         int attempts = 0;
         do Send("", ""); while (!helper.WaitForExit(2000) && ++attempts < 5);
-        Assert.True(helper.HasExited);
+        // Once Main returns, Mono can still wait up to a minute for an idle pool thread before the process ends.
+        Assert.True(helper.WaitForExit(60000));
     });
 }
