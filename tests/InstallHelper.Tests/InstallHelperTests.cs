@@ -8,8 +8,8 @@ public class InstallHelperTests
     static Process StartHelper()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir.FullName, "003_part"))) dir = dir.Parent!;
-        var exe = Path.Combine(dir.FullName, "003_part", "bin", "Debug", "net48", "InstallHelper.exe");
+        while (!Directory.Exists(Path.Combine(dir.FullName, "InstallHelper"))) dir = dir.Parent!;
+        var exe = Path.Combine(dir.FullName, "InstallHelper", "bin", "Debug", "net48", "InstallHelper.exe");
         return Process.Start("mono", $"\"{exe}\"");
     }
 
