@@ -13,7 +13,7 @@ namespace MelmeDex
                 // process was started. Append mode creates the file when it does not exist.
                 FileStream objFilestream = new FileStream(string.Format("{0}\\{1}", @".", strFileName), FileMode.Append, FileAccess.Write);
 
-                StreamWriter objStreamWriter = new StreamWriter((Stream)objFilestream);
+                StreamWriter objStreamWriter = new StreamWriter(objFilestream);
 
                 objStreamWriter.WriteLine(strMessage);
 

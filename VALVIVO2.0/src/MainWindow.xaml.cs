@@ -733,7 +733,7 @@ namespace VALVIVO2._0
                         {
                             if (updateWindow.DialogResult == true)
                             {
-                                string result = (string)updateWindow.Result;
+                                string result = updateWindow.Result;
                                 
                                 if (result == "Proceed")
                                 {
@@ -957,7 +957,7 @@ namespace VALVIVO2._0
                 {
                     if (updateWindow.DialogResult == true)
                     {
-                        string result = (string)updateWindow.Result;
+                        string result = updateWindow.Result;
 
                         if (result == "Proceed")
                         {

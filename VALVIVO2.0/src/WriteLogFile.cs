@@ -12,7 +12,7 @@ public static class WriteLogFile
             // The path is relative to the process working directory, not the executable folder;
             // the file is created if absent and appended to.
             FileStream ObjFilestream = new FileStream(string.Format("{0}\\{1}", ".", strFileName), FileMode.Append, FileAccess.Write);
-            StreamWriter ObjStreamWriter = new StreamWriter((Stream)ObjFilestream);
+            StreamWriter ObjStreamWriter = new StreamWriter(ObjFilestream);
             ObjStreamWriter.WriteLine(strMessage);
             ObjStreamWriter.Close();
             ObjFilestream.Close();
