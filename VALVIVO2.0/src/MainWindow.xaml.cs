@@ -658,11 +658,10 @@ namespace VALVIVO2._0
                     request.Headers.Add("Cookie", "meanr.sid=<SESSION_COOKIE>");
                     //this is how we send form data in a post
                     WriteLogFile.WriteLog("VALVIVOLog.log", $"Find dealer for: {dealerNumber}");
-                    var x = new FormUrlEncodedContent(new List<KeyValuePair<string, string>>()
+                    request.Content = new FormUrlEncodedContent(new List<KeyValuePair<string, string>>()
                     {
                         new KeyValuePair<string,string>("dealer",dealerNumber)
                     });
-                    request.Content = x;
                     var response = await client.SendAsync(request);
                     response.EnsureSuccessStatusCode();
                     List<dealerInfo> apiResponse = JsonConvert.DeserializeObject<List<dealerInfo>>(await response.Content.ReadAsStringAsync());

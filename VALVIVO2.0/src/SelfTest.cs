@@ -18,12 +18,6 @@ namespace VALVIVO2._0
             var buildNumber = osVersion.Version.Build.ToString();
             var servicePack = osVersion.ServicePack;
 
-            // Additional system details
-            if (!string.IsNullOrEmpty(servicePack))
-            {
-                var fullInfo = servicePack;
-            }
-
             // System hardware information using WMI
             var cpuInfo = GetCpuInfo();
             var totalMemory = GetTotalMemory();
