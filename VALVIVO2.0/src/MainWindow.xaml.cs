@@ -588,8 +588,8 @@ namespace VALVIVO2._0
 
                 }
 
-                Thread t3 = new Thread(() => downloadAndInstall(newSoft.url, fileName, newSoft.install_sequence, rd, newSoft.version_command, newSoft.md5Conversion));
-                t3.Start();
+                Thread downloadThread = new Thread(() => downloadAndInstall(newSoft.url, fileName, newSoft.install_sequence, rd, newSoft.version_command, newSoft.md5Conversion));
+                downloadThread.Start();
             }
             // first for the Rows wait for the proper dispatcher load else its going to crash
             Application.Current.Dispatcher.Invoke(() => {
@@ -802,9 +802,9 @@ namespace VALVIVO2._0
                                     TableRows.ItemsSource = Rows;
                                 });
                             }
-                            catch (Exception exep)
+                            catch (Exception ex)
                             {
-                                WriteLogFile.WriteLog("VALVIVOLog.log", "Pipe Message Exception: " + exep.Message);
+                                WriteLogFile.WriteLog("VALVIVOLog.log", "Pipe Message Exception: " + ex.Message);
                                 continue;
                             }
                         }
@@ -823,17 +823,17 @@ namespace VALVIVO2._0
 
             
             
-            Thread t5 = new Thread(() =>
+            Thread startPipeThread = new Thread(() =>
             {
                 pipeComsThread();
                 Dispatcher.Run();
             });
-            t5.SetApartmentState(ApartmentState.STA);
-            t5.Start();
-            Thread t4 = new Thread(checkServiceStatus);
-            t4.Start();
-            string v = "1.3.0";
-            WriteLogFile.WriteLog("VALVIVOLog.log", "Starting VALVIVO version: " + v);
+            startPipeThread.SetApartmentState(ApartmentState.STA);
+            startPipeThread.Start();
+            Thread serviceStatusThread = new Thread(checkServiceStatus);
+            serviceStatusThread.Start();
+            string version = "1.3.0";
+            WriteLogFile.WriteLog("VALVIVOLog.log", "Starting VALVIVO version: " + version);
             Rows = new ObservableCollection<RowData>();
             InitializeComponent();
 
@@ -850,8 +850,8 @@ namespace VALVIVO2._0
                     country = userKey.GetValue("Country").ToString();
                     WriteLogFile.WriteLog("VALVIVOLog.log", "User is: " + dealerNumber);
                     // Second thread for the GUI to display the softwares via sendtopipe
-                    Thread t3 = new Thread(CommunicateWithService);
-                    t3.Start();
+                    Thread serviceThread = new Thread(CommunicateWithService);
+                    serviceThread.Start();
                 }
                 else
                 {
@@ -991,7 +991,7 @@ namespace VALVIVO2._0
                     using (var reader = new StreamReader(pipeServer))
                     {
                         string message = reader.ReadLine();
-                        VALVIVO2._0.WriteLogFile.WriteLog("ConsoleLog", "Received from client: " + message);
+                        WriteLogFile.WriteLog("ConsoleLog", "Received from client: " + message);
                         if (message == "open")
                         {
                             this.Dispatcher.BeginInvoke((Action)(() =>
@@ -1010,8 +1010,8 @@ namespace VALVIVO2._0
         
         private void MenuItem_Click(object sender, RoutedEventArgs e)
         {
-            EULAWindow euLAWindow = new EULAWindow();
-            euLAWindow.ShowDialog();
+            EULAWindow eulaWindow = new EULAWindow();
+            eulaWindow.ShowDialog();
         }
     }
 }
